@@ -6,61 +6,6 @@ using System.Text;
 
 namespace Toolkit
 {
-    /// <summary>
-    /// Text and hex helpers for the raw byte reports read from the scanner.
-    /// </summary>
-    class Converter
-    {
-        /// <summary>
-        /// A null array gives null; an empty array gives an empty string.
-        /// </summary>
-        public static string Utf8CharBytesToStr(byte[] bytes)
-        {
-            if (bytes == null)
-            {
-                return null;
-            }
-            return Encoding.UTF8.GetString(bytes);
-        }
-
-        /// <summary>Converts all or a part of a byte array to uppercase hexadecimal strings.</summary>
-        /// <param name="bytes">Bytes array to be converted.</param>
-        /// <param name="startIndex">A zero-based starting index of the array to be converted.</param>
-        /// <param name="convertLength">The maximum length of the bytes to be converted, or -1 to convert as many bytes as possible until the end of the array.</param>
-        /// <returns>Uppercase hexadecimal strings of the converted bytes or null if the array is null or empty.</returns>
-        /// <exception cref="ArgumentOutOfRangeException">startIndex is lower than zero or larger than or equal to the array's length, or convertLength exeeds length of array - startIndex.</exception>
-        public static string BytesToHexStr(byte[] bytes, int startIndex = 0, int convertLength = -1)
-        {
-            if (bytes == null || bytes.Length == 0)
-            {
-                return null;
-            }
-            if (startIndex < 0 || !(bytes.Length > startIndex))
-            {
-                throw new ArgumentOutOfRangeException(nameof(startIndex));
-            }
-            if (convertLength > (bytes.Length - startIndex))
-            {
-                throw new ArgumentOutOfRangeException(nameof(convertLength));
-            }
-            StringBuilder sb = new StringBuilder();
-            // needToConvert is an end index, not a count. For bytes 0A FF 10 with startIndex 1,
-            // convertLength 1 gives end 2 and "FF"; convertLength -1 or 2 runs to the end and
-            // gives "FF10".
-            int needToConvert = bytes.Length;
-            // Any convertLength other than -1 is taken as a count, so 0 gives an empty string
-            // rather than null.
-            if (convertLength != -1 && (startIndex + convertLength) < bytes.Length)
-            {
-                needToConvert = startIndex + convertLength;
-            }
-            for (int i = startIndex; i < needToConvert; i++)
-            {
-                sb.Append(bytes[i].ToString("X2"));
-            }
-            return sb.ToString();
-        }
-    }
     class ArrayControl
     {
         /// <summary>Gets a subsection of the specified array.</summary>
