@@ -249,7 +249,7 @@ namespace ScannerDemo
                 // USB-serial devices are ever opened.
                 if (SysInfoTool.GetDeviceInfoByComName(serialPort.PortName, out vendorId, out productId))
                 {
-                    if ((int?)vendorId == 0x412 && (int?)productId == 0x5011)//Lanmefen vid + pid
+                    if ((int?)vendorId == 0x416 && (int?)productId == 0x5011)//Lanmefen vid + pid
                     {
                         ret = FindLanmefenUsbComScannerOnCurrentPort(out foundScanner);
                     }
