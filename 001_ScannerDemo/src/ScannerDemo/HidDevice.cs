@@ -144,12 +144,13 @@ namespace ScannerDemo
                         devInfoData);
                     IntPtr devInterfaceDetailPtr = Marshal.AllocHGlobal(size);
 
-                    // cbSize must be the fixed header size, not the allocated size. With Pack = 2
-                    // it comes to 6: 4 for cbSize plus 2 for the first path character.
+                    // cbSize must be the fixed header size, not the allocated size. In a 32-bit
+                    // process, with Pack = 2, it comes to 6: 4 for cbSize plus 2 for the first
+                    // path character; a 64-bit process needs 8.
                     NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA devInterfaceDetailData 
                         = new NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA
                         {
-                            cbSize = Marshal.SizeOf(typeof(NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA))
+                            cbSize = IntPtr.Size == 8 ? 8 : Marshal.SizeOf(typeof(NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA))
                         };
                     Marshal.StructureToPtr(devInterfaceDetailData, devInterfaceDetailPtr, false);
 
@@ -249,7 +250,7 @@ namespace ScannerDemo
                     NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA devInterfaceDetailData
                         = new NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA()
                         {
-                            cbSize = Marshal.SizeOf(typeof(NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA))
+                            cbSize = IntPtr.Size == 8 ? 8 : Marshal.SizeOf(typeof(NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA))
                         };
                     Marshal.StructureToPtr(devInterfaceDetailData, devInterfaceDetailPtr, false);
 

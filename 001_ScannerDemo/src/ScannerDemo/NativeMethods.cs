@@ -59,7 +59,7 @@ namespace ScannerDemo
             public int cbSize = Marshal.SizeOf(typeof(SP_DEVINFO_DATA));
             public Guid classGuid = Guid.Empty;
             public int devInst = 0;
-            public int reserved = 0;
+            public IntPtr reserved = IntPtr.Zero;
         }
 
         internal struct SP_DEVICE_INTERFACE_DATA
@@ -67,7 +67,7 @@ namespace ScannerDemo
             public uint cbSize;
             public Guid interfaceClassGuid;
             public uint flags;
-            public uint reserved;
+            public IntPtr reserved;
         }
 
         [DllImport("setupapi.dll", SetLastError = true, CharSet = CharSet.Auto)]

@@ -137,8 +137,8 @@ namespace ScannerDemo
                     IntPtr detailDataBuffer = Marshal.AllocHGlobal(requiredLength);
                     NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA deviceDetail = new NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA();
                     // The cbSize written at the buffer start must be the native struct size, or
-                    // the second detail call is refused.
-                    deviceDetail.cbSize = Marshal.SizeOf(typeof(NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA));
+                    // the second detail call is refused: 6 in a 32-bit process, 8 in a 64-bit one.
+                    deviceDetail.cbSize = IntPtr.Size == 8 ? 8 : Marshal.SizeOf(typeof(NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA));
                     Marshal.StructureToPtr(deviceDetail, detailDataBuffer, false);
                     if (NativeMethods.SetupDiGetDeviceInterfaceDetail(deviceInfoList, ref deviceInfoData, detailDataBuffer, requiredLength, ref requiredLength, devinfo))
                     {
@@ -147,7 +147,7 @@ namespace ScannerDemo
                         string vendotIdAndProductId = string.Format("vid_{0:x4}&pid_{1:x4}", vendorId, productId);
                         // The device path string starts 4 bytes in, right after the DWORD cbSize
                         // field of the detail struct.
-                        string devicePath = Marshal.PtrToStringAuto((IntPtr)((int)detailDataBuffer + 4));
+                        string devicePath = Marshal.PtrToStringAuto(IntPtr.Add(detailDataBuffer, 4));
                         if (devicePath.Contains(vendotIdAndProductId))
                         {
                             // get the device name.
@@ -215,11 +215,11 @@ namespace ScannerDemo
                     NativeMethods.SetupDiGetDeviceInterfaceDetail(deviceInfoList, ref deviceInfoData, IntPtr.Zero, 0, ref requiredLength, devinfo);
                     IntPtr detailDataBuffer = Marshal.AllocHGlobal(requiredLength);
                     NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA deviceDetail = new NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA();
-                    deviceDetail.cbSize = Marshal.SizeOf(typeof(NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA));
+                    deviceDetail.cbSize = IntPtr.Size == 8 ? 8 : Marshal.SizeOf(typeof(NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA));
                     Marshal.StructureToPtr(deviceDetail, detailDataBuffer, false);
                     if (NativeMethods.SetupDiGetDeviceInterfaceDetail(deviceInfoList, ref deviceInfoData, detailDataBuffer, requiredLength, ref requiredLength, devinfo))
                     {
-                        string devicePath = Marshal.PtrToStringAuto((IntPtr)((int)detailDataBuffer + 4));
+                        string devicePath = Marshal.PtrToStringAuto(IntPtr.Add(detailDataBuffer, 4));
                         foreach (var scanner in knownScanners)
                         {
                             if (devicePath.Contains(scanner.Value))
