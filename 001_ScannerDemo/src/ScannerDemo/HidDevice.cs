@@ -343,8 +343,8 @@ namespace ScannerDemo
             }
         }
         /// <summary>
-        /// Zero or the value -1 marks that no usable handle is held. InputFromDevice sets it to
-        /// Zero after closing it, and the other I/O members test for both values.
+        /// Zero or the value -1 marks that no usable handle is held. InputFromDevice and a failed
+        /// start set it to Zero after closing it, and the other I/O members test for both values.
         /// </summary>
         private IntPtr deviceHandle;
         private int outputReportLength;
@@ -354,7 +354,8 @@ namespace ScannerDemo
         private Thread KeepReadingThread = null;
         /// <summary>
         /// The device is opened first, then the serial number is read, and the reading thread is
-        /// started only after both succeed. Any failure returns false and leaves no reading thread.
+        /// started only after both succeed. Any failure returns false and leaves no reading thread;
+        /// a failed serial number read also closes the device again.
         /// </summary>
         internal bool TryStartMonitoringHidPosDevice(Scanner scanner)
         {
@@ -368,12 +369,18 @@ namespace ScannerDemo
                 case Scanner.ScannerType.LanmefenUsbHidPos:
                     if (!(scanner as ScannerLanmefen).TryReadScannerSnByPosHid())
                     {
+                        deviceIoStream.Dispose();
+                        NativeMethods.CloseHandle(deviceHandle);
+                        deviceHandle = IntPtr.Zero;
                         return false;
                     }
                     break;
                 case Scanner.ScannerType.NUsbHidPos:
                     if (!(scanner as ScannerN).TryReadScannerSnByPosHid())
                     {
+                        deviceIoStream.Dispose();
+                        NativeMethods.CloseHandle(deviceHandle);
+                        deviceHandle = IntPtr.Zero;
                         return false;
                     }
                     break;
@@ -381,7 +388,7 @@ namespace ScannerDemo
                     return false;
             }
 
-            KeepReadingThread = new Thread(KeepReadingFromDevice);
+            KeepReadingThread = new Thread(KeepReadingFromDevice) { IsBackground = true };
             KeepReadingThread.Start();
             return true;
         }

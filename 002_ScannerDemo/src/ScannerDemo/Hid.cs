@@ -285,19 +285,29 @@ namespace ScannerDemo
             {
                 case Scanner.ScannerType.LanmefenUsbHidPos:
                     if (!(scanner as ScannerLanmefen).TryReadScannerSnByPosHid())
+                    {
+                        deviceIoStream.Dispose();
+                        NativeMethods.CloseHandle(deviceHandle);
+                        deviceHandle = IntPtr.Zero;
                         return false;
+                    }
                     break;
                 case Scanner.ScannerType.NUsbHidPos:
                     if (!(scanner as ScannerN).TryReadScannerSnByPosHid())
+                    {
+                        deviceIoStream.Dispose();
+                        NativeMethods.CloseHandle(deviceHandle);
+                        deviceHandle = IntPtr.Zero;
                         return false;
+                    }
                     break;
                 default:
                     return false;
             }
 
             // The reader thread starts only after the serial-number read succeeds, so a failed
-            // handshake leaves no thread running.
-            KeepReadingThread = new Thread(KeepReadingFromDevice);
+            // handshake leaves no thread running, and the device is closed again.
+            KeepReadingThread = new Thread(KeepReadingFromDevice) { IsBackground = true };
             KeepReadingThread.Start();
             return true;
         }
