@@ -25,13 +25,13 @@ namespace Toolkit
             }
 
             // Code page 65001 is UTF-8; the default decoder turns malformed byte sequences into
-            // U+FFFD instead of throwing.
+            // U+FFFD instead of throwing, and each U+FFFD is written out as "Hex:FFFD".
             System.Text.Encoding enc = System.Text.Encoding.GetEncoding(65001);
             string raw = enc.GetString(input);
             string output = "";
             foreach (char ch in raw)
             {
-                if ((ch >= 0x00 && ch <= 0x7F) || (ch >= 0x80 && ch < 0x800)|| (ch >= 0x800))
+                if (ch != 0xFFFD && ((ch >= 0x00 && ch <= 0x7F) || (ch >= 0x80 && ch < 0x800)|| (ch >= 0x800)))
                 {
                     output += ch;
                 }

@@ -111,7 +111,7 @@ namespace ScannerDemo.Tests
         /// One input report as DecodePosHidReport reads it; the last byte is 0 for the last piece
         /// and 1 when more follows.
         /// </summary>
-        static byte[] Report(string payload, byte status)
+        internal static byte[] Report(string payload, byte status)
         {
             byte[] report = new byte[64];
             report[0] = 0x01;
