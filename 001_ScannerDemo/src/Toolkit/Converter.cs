@@ -65,9 +65,10 @@ namespace Toolkit
                 return null;
             }
 
+            // A negative start index is read as 0.
             if (fromStartIndex < 0)
             {
-                length += length;
+                fromStartIndex = 0;
             }
 
             // A negative length such as -1, or one running past the end, is clamped to the rest of
