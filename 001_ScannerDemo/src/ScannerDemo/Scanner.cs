@@ -101,6 +101,23 @@ namespace ScannerDemo
             }
         }
         /// <summary>
+        /// Reads the port in steps of the given length until a step brings nothing more, so a
+        /// reply that is still being sent after the first step is read whole.
+        /// </summary>
+        protected static string ReadExistingUntilQuiet(System.IO.Ports.SerialPort serialPort, int stepMilliseconds)
+        {
+            string text = "";
+            string received;
+            do
+            {
+                System.Threading.Thread.Sleep(stepMilliseconds);
+                received = serialPort.ReadExisting();
+                text += received;
+            }
+            while (received.Length > 0);
+            return text;
+        }
+        /// <summary>
         /// A shared instance returned when no scanner is found. Its Type is None.
         /// </summary>
         internal static Scanner None = new Scanner();

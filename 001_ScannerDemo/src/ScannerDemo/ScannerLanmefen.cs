@@ -29,9 +29,8 @@ namespace ScannerDemo
                 //发送
                 serialPort.DiscardInBuffer();
                 serialPort.Write(scannerConfigCmdData, 0, scannerConfigCmdData.Length);
-                //读取
-                System.Threading.Thread.Sleep(200);
-                Info = serialPort.ReadExisting();
+                //读取（每200毫秒读一次，直到没有新数据为止）
+                Info = ReadExistingUntilQuiet(serialPort, 200);
                 // An optional "5002000" echo, then DEVICEINFO. HWID and FIRMWARE are required;
                 // MANUFACTURER, HARDWARE and INFO are optional; anything after END is allowed.
                 Match m = Regex.Match(Info, @"\A(?:5002000)?DEVICEINFO\s*(?:MANUFACTURER:([\S ]*)\s*)?(?:HARDWARE:([\S ]*)\s*)?HWID:([\S ]*)\s*FIRMWARE:([\S ]*)\s*(?:INFO:([\S ]*)\s*)?END[\s\S]*\z");

@@ -69,10 +69,8 @@ namespace ScannerDemo
                     return false;
                 }
 
-                // Fixed 50 ms wait before ReadExisting; text arriving later is missing and fails
-                // the match.
-                System.Threading.Thread.Sleep(50);
-                Info = serialPort.ReadExisting();
+                // Read in 50 ms steps until the scanner stops sending.
+                Info = ReadExistingUntilQuiet(serialPort, 50);
                 // Expects \n-separated lines with no spaces: a FIRMWARE_NUM line, one line, an
                 // HWID line, then exactly two more lines.
                 System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(Info, @"\A\S*FIRMWARE_NUM:(\w*)\n\S*\nHWID:(\w*)\n\S*\n\S*\z");
