@@ -249,11 +249,11 @@ namespace ScannerDemo
                 // USB-serial devices are ever opened.
                 if (SysInfoTool.GetDeviceInfoByComName(serialPort.PortName, out vendorId, out productId))
                 {
-                    if ((int?)vendorId == 0x416 && (int?)productId == 0x5011)//Lanmefen vid + pid
+                    if (vendorId == 0x416 && productId == 0x5011)//Lanmefen vid + pid
                     {
                         ret = FindLanmefenUsbComScannerOnCurrentPort(out foundScanner);
                     }
-                    else if ((int?)vendorId == 0x1A86 && (int?)productId == 0x7523)//N扫码器 vid + pid
+                    else if (vendorId == 0x1A86 && productId == 0x7523)//N扫码器 vid + pid
                     {
                         ret = FindNUsbComScannerOnCurrentPort(out foundScanner);
                     }
