@@ -452,7 +452,7 @@ namespace ScannerDemo
         /// </summary>
         internal void TryCancelIo()
         {
-            if (deviceHandle != IntPtr.Zero && deviceHandle != new IntPtr(-1))
+            if (deviceHandle != IntPtr.Zero && deviceHandle != new IntPtr((int)NativeMethods.NativeValues.INVALID_HANDLE_VALUE))
             {
                 bool result = NativeMethods.CancelIoEx(deviceHandle, IntPtr.Zero);
             }
@@ -468,7 +468,7 @@ namespace ScannerDemo
                                                  NativeMethods.GENERIC_READ | NativeMethods.GENERIC_WRITE,
                                                  NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE,
                                                  0, NativeMethods.OPEN_EXISTING, NativeMethods.FILE_FLAG_OVERLAPPED, IntPtr.Zero);
-                if (deviceHandle == new IntPtr(-1))
+                if (deviceHandle == new IntPtr((int)NativeMethods.NativeValues.INVALID_HANDLE_VALUE))
                 {
                     int errorResult = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
 
@@ -502,7 +502,7 @@ namespace ScannerDemo
         {
             try
             {
-                if (deviceHandle == IntPtr.Zero || deviceHandle == new IntPtr(-1))
+                if (deviceHandle == IntPtr.Zero || deviceHandle == new IntPtr((int)NativeMethods.NativeValues.INVALID_HANDLE_VALUE))
                 {
                     return false;
                 }

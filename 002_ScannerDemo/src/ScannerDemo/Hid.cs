@@ -121,7 +121,7 @@ namespace ScannerDemo
                 string foundDeviceName = null;
                 // Enumeration stops after 64 interfaces, or earlier when the enumerator reports no
                 // more items.
-                for (uint index = 0; index < 64; index++)
+                for (uint index = 0; index < NativeMethods.MAX_USB_DEVICES; index++)
                 {
                     if (!NativeMethods.SetupDiEnumDeviceInterfaces(deviceInfoList, IntPtr.Zero, ref hidClassGuid, index, out deviceInfoData))
                     {
@@ -202,7 +202,7 @@ namespace ScannerDemo
                 deviceInfoData.cbSize = (uint)Marshal.SizeOf(deviceInfoData);
 
                 // Only the first 64 HID interfaces are examined.
-                for (uint index = 0; index < 64; index++)
+                for (uint index = 0; index < NativeMethods.MAX_USB_DEVICES; index++)
                 {
                     if (!NativeMethods.SetupDiEnumDeviceInterfaces(deviceInfoList, IntPtr.Zero, ref hidClassGuid, index, out deviceInfoData))
                     {
@@ -413,11 +413,11 @@ namespace ScannerDemo
             {
                 // builder a handle.
                 deviceHandle = NativeMethods.CreateFile(devicePath,
-                                           0xC0000000,     // GENERIC_READ | GENERIC_WRITE
-                                           3,              // FILE_SHARE_READ | FILE_SHARE_WRITE
+                                           NativeMethods.GENERIC_READ | NativeMethods.GENERIC_WRITE,
+                                           NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE,
                                            0,
-                                           3,              // OPEN_EXISTING
-                                           0x40000000,     // FILE_FLAG_OVERLAPPED
+                                           NativeMethods.OPEN_EXISTING,
+                                           NativeMethods.FILE_FLAG_OVERLAPPED,
                                            IntPtr.Zero);
                 if (deviceHandle == new IntPtr((int)NativeMethods.NativeValues.INVALID_HANDLE_VALUE))
                 {
