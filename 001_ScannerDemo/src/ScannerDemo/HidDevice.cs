@@ -184,7 +184,7 @@ namespace ScannerDemo
                 }
                 return foundDevicePath;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
@@ -281,7 +281,7 @@ namespace ScannerDemo
                 foundDevicePath = null;
                 return Scanner.ScannerType.None ;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 foundDevicePath = null;
                 return Scanner.ScannerType.None;
@@ -431,14 +431,14 @@ namespace ScannerDemo
                                 return;
                         }
                     }
-                    catch(Exception ex)
+                    catch(Exception)
                     {
                         // Error occurred when reading the device; retry after a short pause.
                         Thread.Sleep(100);
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Read errors are swallowed by the inner handler, so this one sees only exceptions
                 // raised inside that handler.
@@ -454,7 +454,7 @@ namespace ScannerDemo
         {
             if (deviceHandle != IntPtr.Zero && deviceHandle != new IntPtr((int)NativeMethods.NativeValues.INVALID_HANDLE_VALUE))
             {
-                bool result = NativeMethods.CancelIoEx(deviceHandle, IntPtr.Zero);
+                NativeMethods.CancelIoEx(deviceHandle, IntPtr.Zero);
             }
         }
         public bool OpenDevice(string devicePath)
@@ -470,8 +470,6 @@ namespace ScannerDemo
                                                  0, NativeMethods.OPEN_EXISTING, NativeMethods.FILE_FLAG_OVERLAPPED, IntPtr.Zero);
                 if (deviceHandle == new IntPtr((int)NativeMethods.NativeValues.INVALID_HANDLE_VALUE))
                 {
-                    int errorResult = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-
                     return false;
                 }
 
@@ -493,7 +491,7 @@ namespace ScannerDemo
 
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -515,12 +513,11 @@ namespace ScannerDemo
                     outputReport = ArrayControl.ConcatArray(outputReport, new byte[outputReportLength - outputReport.Length]);
                 }
 
-                CancellationTokenSource cancelToken = new CancellationTokenSource(1000);
                 deviceIoStream.Write(outputReport, 0, outputReport.Length);
                 deviceIoStream.Flush();
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
                 return false;
@@ -543,7 +540,7 @@ namespace ScannerDemo
                     }
                     return buffer;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     // On any read error, the handle is closed and marked Zero so that later writes
                     // and cancels skip it. The scanner is reported gone and the exception is

@@ -103,7 +103,6 @@ namespace ScannerDemo
                 cmdData[4] = 0x45;
                 Array.Copy(sendBytes, 0, cmdData, 5, sendBytes.Length);
                 Array.Copy(data, 0, cmdData, 5 + sendBytes.Length, data.Length);
-                var s = Toolkit.Converter.BytesToHexStr(cmdData, 0, -1);
                 if (ScannerControl.Current.connectedScanner.Type == Scanner.ScannerType.LanmefenUsbHidPos)
                 {
                     ScannerLanmefen scanner = ScannerControl.Current.connectedScanner as ScannerLanmefen;

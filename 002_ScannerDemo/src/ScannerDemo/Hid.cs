@@ -403,7 +403,7 @@ namespace ScannerDemo
             // are skipped.
             if (deviceHandle != IntPtr.Zero && deviceHandle != new IntPtr((int)NativeMethods.NativeValues.INVALID_HANDLE_VALUE))
             {
-                var ret = NativeMethods.CancelIoEx(deviceHandle, IntPtr.Zero);
+                NativeMethods.CancelIoEx(deviceHandle, IntPtr.Zero);
             }
         }
 
@@ -421,7 +421,6 @@ namespace ScannerDemo
                                            IntPtr.Zero);
                 if (deviceHandle == new IntPtr((int)NativeMethods.NativeValues.INVALID_HANDLE_VALUE))
                 {
-                    int x = Marshal.GetLastWin32Error();
                     return false;
                 }
 
@@ -465,8 +464,6 @@ namespace ScannerDemo
                 // that length; longer data is passed unchanged.
                 if (bufferToSend.Length < outputReportLength)
                     bufferToSend = Toolkit.ArrayControl.ConcatArray(bufferToSend, new byte[outputReportLength - bufferToSend.Length]);
-
-                var ts = new System.Threading.CancellationTokenSource(1000);
 
                 // Any write failure, including an unplugged device, returns false instead of
                 // throwing.

@@ -119,8 +119,6 @@ namespace ScannerDemo
             // 50-byte limit keeps it within 64 bytes: 12 + 50 = 62.
             Array.Copy(content, 0, buffer, 12, content.Length);
 
-            var str = Toolkit.Converter.BytesToHexStr(buffer);
-
             if (ScannerControl.Current.connectedScanner.Type == Scanner.ScannerType.LanmefenUsbHidPos)
             {
                 var scanner = ScannerControl.Current.connectedScanner as ScannerLanmefen;
@@ -168,8 +166,6 @@ namespace ScannerDemo
             buffer[4] = 0x45;
             Array.Copy(header, 0, buffer, 5, header.Length);
 
-            var str = Toolkit.Converter.BytesToHexStr(buffer);
-
             if (ScannerControl.Current.connectedScanner.Type == Scanner.ScannerType.LanmefenUsbHidPos)
             {
                 var scanner = ScannerControl.Current.connectedScanner as ScannerLanmefen;
@@ -216,9 +212,6 @@ namespace ScannerDemo
             // 0x45.
             buffer[4] = 0x53;       // 'S'
             Array.Copy(header, 0, buffer, 5, header.Length);
-
-            var str = Toolkit.Converter.BytesToHexStr(buffer);
-
 
             if (ScannerControl.Current.connectedScanner.Type == Scanner.ScannerType.LanmefenUsbHidPos)
             {
