@@ -116,14 +116,14 @@ namespace ScannerDemo
                 }
 
                 // enumerate and find the device.
-                NativeMethods.SP_DEVICE_INTERFACE_DATA deviceInfoData = new NativeMethods.SP_DEVICE_INTERFACE_DATA();
-                deviceInfoData.cbSize = (uint)Marshal.SizeOf(deviceInfoData);
+                NativeMethods.SP_DEVICE_INTERFACE_DATA deviceInterfaceData = new NativeMethods.SP_DEVICE_INTERFACE_DATA();
+                deviceInterfaceData.cbSize = (uint)Marshal.SizeOf(deviceInterfaceData);
                 string foundDeviceName = null;
                 // Enumeration stops after 64 interfaces, or earlier when the enumerator reports no
                 // more items.
                 for (uint index = 0; index < NativeMethods.MAX_USB_DEVICES; index++)
                 {
-                    if (!NativeMethods.SetupDiEnumDeviceInterfaces(deviceInfoList, IntPtr.Zero, ref hidClassGuid, index, out deviceInfoData))
+                    if (!NativeMethods.SetupDiEnumDeviceInterfaces(deviceInfoList, IntPtr.Zero, ref hidClassGuid, index, out deviceInterfaceData))
                     {
                         break;
                     }
@@ -133,22 +133,22 @@ namespace ScannerDemo
                     Int32 requiredLength = 0;
                     // This first call only gets the buffer size needed; its failure return is
                     // expected and ignored.
-                    NativeMethods.SetupDiGetDeviceInterfaceDetail(deviceInfoList, ref deviceInfoData, IntPtr.Zero, 0, ref requiredLength, devinfo);
+                    NativeMethods.SetupDiGetDeviceInterfaceDetail(deviceInfoList, ref deviceInterfaceData, IntPtr.Zero, 0, ref requiredLength, devinfo);
                     IntPtr detailDataBuffer = Marshal.AllocHGlobal(requiredLength);
                     NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA deviceDetail = new NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA();
                     // The cbSize written at the buffer start must be the native struct size, or
                     // the second detail call is refused: 6 in a 32-bit process, 8 in a 64-bit one.
                     deviceDetail.cbSize = IntPtr.Size == 8 ? 8 : Marshal.SizeOf(typeof(NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA));
                     Marshal.StructureToPtr(deviceDetail, detailDataBuffer, false);
-                    if (NativeMethods.SetupDiGetDeviceInterfaceDetail(deviceInfoList, ref deviceInfoData, detailDataBuffer, requiredLength, ref requiredLength, devinfo))
+                    if (NativeMethods.SetupDiGetDeviceInterfaceDetail(deviceInfoList, ref deviceInterfaceData, detailDataBuffer, requiredLength, ref requiredLength, devinfo))
                     {
                         // The pattern uses lowercase four-digit hex, e.g. 0x0416 and 0x0921 give
                         // "vid_0416&pid_0921", so it matches the casing in the paths.
-                        string vendotIdAndProductId = string.Format("vid_{0:x4}&pid_{1:x4}", vendorId, productId);
+                        string vendorIdAndProductId = string.Format("vid_{0:x4}&pid_{1:x4}", vendorId, productId);
                         // The device path string starts 4 bytes in, right after the DWORD cbSize
                         // field of the detail struct.
                         string devicePath = Marshal.PtrToStringAuto(IntPtr.Add(detailDataBuffer, 4));
-                        if (devicePath.Contains(vendotIdAndProductId))
+                        if (devicePath.Contains(vendorIdAndProductId))
                         {
                             // get the device name.
                             foundDeviceName = devicePath;
@@ -198,13 +198,13 @@ namespace ScannerDemo
                 }
 
                 // enumerate and find the device.
-                NativeMethods.SP_DEVICE_INTERFACE_DATA deviceInfoData = new NativeMethods.SP_DEVICE_INTERFACE_DATA();
-                deviceInfoData.cbSize = (uint)Marshal.SizeOf(deviceInfoData);
+                NativeMethods.SP_DEVICE_INTERFACE_DATA deviceInterfaceData = new NativeMethods.SP_DEVICE_INTERFACE_DATA();
+                deviceInterfaceData.cbSize = (uint)Marshal.SizeOf(deviceInterfaceData);
 
                 // Only the first 64 HID interfaces are examined.
                 for (uint index = 0; index < NativeMethods.MAX_USB_DEVICES; index++)
                 {
-                    if (!NativeMethods.SetupDiEnumDeviceInterfaces(deviceInfoList, IntPtr.Zero, ref hidClassGuid, index, out deviceInfoData))
+                    if (!NativeMethods.SetupDiEnumDeviceInterfaces(deviceInfoList, IntPtr.Zero, ref hidClassGuid, index, out deviceInterfaceData))
                     {
                         break;
                     }
@@ -212,12 +212,12 @@ namespace ScannerDemo
                     // get device detail.
                     NativeMethods.SP_DEVINFO_DATA devinfo = new NativeMethods.SP_DEVINFO_DATA();
                     Int32 requiredLength = 0;
-                    NativeMethods.SetupDiGetDeviceInterfaceDetail(deviceInfoList, ref deviceInfoData, IntPtr.Zero, 0, ref requiredLength, devinfo);
+                    NativeMethods.SetupDiGetDeviceInterfaceDetail(deviceInfoList, ref deviceInterfaceData, IntPtr.Zero, 0, ref requiredLength, devinfo);
                     IntPtr detailDataBuffer = Marshal.AllocHGlobal(requiredLength);
                     NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA deviceDetail = new NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA();
                     deviceDetail.cbSize = IntPtr.Size == 8 ? 8 : Marshal.SizeOf(typeof(NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA));
                     Marshal.StructureToPtr(deviceDetail, detailDataBuffer, false);
-                    if (NativeMethods.SetupDiGetDeviceInterfaceDetail(deviceInfoList, ref deviceInfoData, detailDataBuffer, requiredLength, ref requiredLength, devinfo))
+                    if (NativeMethods.SetupDiGetDeviceInterfaceDetail(deviceInfoList, ref deviceInterfaceData, detailDataBuffer, requiredLength, ref requiredLength, devinfo))
                     {
                         string devicePath = Marshal.PtrToStringAuto(IntPtr.Add(detailDataBuffer, 4));
                         foreach (var scanner in knownScanners)
