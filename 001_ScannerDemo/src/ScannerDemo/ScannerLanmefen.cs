@@ -108,16 +108,16 @@ namespace ScannerDemo
         internal string ReadByHidpos()
         {
             byte[] result = null;
-            string complateScanData = null;
+            string completeScanData = null;
             do
             {
                 // .Result blocks this thread; the loop runs until an end frame produces non-empty
                 // text, so empty messages are skipped.
                 result = HidPosDevice.Current.InputFromDevice().Result;
-                ReceivedDataPiece(result, out complateScanData);
+                ReceivedDataPiece(result, out completeScanData);
             }
-            while (string.IsNullOrEmpty(complateScanData));
-            return complateScanData;
+            while (string.IsNullOrEmpty(completeScanData));
+            return completeScanData;
         }
 
 
@@ -125,7 +125,7 @@ namespace ScannerDemo
         /// Pieces build up across calls under the lock; an end frame flushes the buffer and resets
         /// it to null.
         /// </summary>
-        internal void ReceivedDataPiece(byte[] input, out string complateScanData)
+        internal void ReceivedDataPiece(byte[] input, out string completeScanData)
         {
             byte[] dataPiece = DecodePosHidReport(input, out bool isEndFrame);
             lock (scanDataBufferLocker)
@@ -133,12 +133,12 @@ namespace ScannerDemo
                 scanDataBuffer = Toolkit.ArrayControl.ConcatArray(scanDataBuffer, dataPiece);
                 if (isEndFrame)
                 {
-                    complateScanData = Toolkit.Converter.Utf8CharBytesToStr(scanDataBuffer);
+                    completeScanData = Toolkit.Converter.Utf8CharBytesToStr(scanDataBuffer);
                     scanDataBuffer = null;
                 }
                 else
                 {
-                    complateScanData = null;
+                    completeScanData = null;
                 }
             }
         }
@@ -150,18 +150,18 @@ namespace ScannerDemo
         internal byte[] ReadBytesByHidpos()
         {
             byte[] result = null;
-            byte[] complateScanData = null;
+            byte[] completeScanData = null;
             do
             {
                 result = HidPosDevice.Current.InputFromDevice().Result;
-                ReceivedDataPiece(result, out complateScanData);
+                ReceivedDataPiece(result, out completeScanData);
             }
-            while (complateScanData == null);
-            return complateScanData;
+            while (completeScanData == null);
+            return completeScanData;
         }
 
 
-        internal void ReceivedDataPiece(byte[] input, out byte[] complateScanData)
+        internal void ReceivedDataPiece(byte[] input, out byte[] completeScanData)
         {
             byte[] dataPiece = DecodePosHidReport(input, out bool isEndFrame);
             lock (scanDataBufferLocker)
@@ -171,13 +171,13 @@ namespace ScannerDemo
                 {
                     // A copy is returned so the caller's array is unaffected when the buffer is
                     // reset.
-                    complateScanData = new byte[scanDataBuffer.Length];
-                    Array.Copy(scanDataBuffer, complateScanData, scanDataBuffer.Length);
+                    completeScanData = new byte[scanDataBuffer.Length];
+                    Array.Copy(scanDataBuffer, completeScanData, scanDataBuffer.Length);
                     scanDataBuffer = null;
                 }
                 else
                 {
-                    complateScanData = null;
+                    completeScanData = null;
                 }
             }
         }

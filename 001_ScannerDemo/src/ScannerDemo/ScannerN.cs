@@ -151,16 +151,16 @@ namespace ScannerDemo
         internal string ReadByHidpos()
         {
             byte[] result = null;
-            string complateScanData = null;
+            string completeScanData = null;
             do
             {
                 // .Result blocks until a report arrives; the loop ends on the first end frame with
                 // non-empty text.
                 result = HidPosDevice.Current.InputFromDevice().Result;
-                ReceivedDataPiece(result, out complateScanData);
+                ReceivedDataPiece(result, out completeScanData);
             }
-            while (string.IsNullOrEmpty(complateScanData));
-            return complateScanData;
+            while (string.IsNullOrEmpty(completeScanData));
+            return completeScanData;
         }
 
 
@@ -169,7 +169,7 @@ namespace ScannerDemo
         /// Pieces from successive reports are joined under the lock until an end frame flushes them
         /// as one string.
         /// </summary>
-        internal void ReceivedDataPiece(byte[] input, out string complateScanData)
+        internal void ReceivedDataPiece(byte[] input, out string completeScanData)
         {
             byte[] dataPiece = DecodePosHidReport(input, out bool isEndFrame);
             lock (scanDataBufferLocker)
@@ -177,12 +177,12 @@ namespace ScannerDemo
                 scanDataBuffer = Toolkit.ArrayControl.ConcatArray(scanDataBuffer, dataPiece);
                 if (isEndFrame)
                 {
-                    complateScanData = Toolkit.Converter.Utf8CharBytesToStr(scanDataBuffer);
+                    completeScanData = Toolkit.Converter.Utf8CharBytesToStr(scanDataBuffer);
                     scanDataBuffer = null;
                 }
                 else
                 {
-                    complateScanData = null;
+                    completeScanData = null;
                 }
             }
         }

@@ -15,7 +15,7 @@ namespace ScannerDemo.Tests
     /// </summary>
     public class HidPosScannerTests
     {
-        delegate void ReceivePiece(byte[] input, out string complateScanData);
+        delegate void ReceivePiece(byte[] input, out string completeScanData);
 
         [Fact]
         public void ScanSplitOverTwoReportsIsReadAsOneString()
