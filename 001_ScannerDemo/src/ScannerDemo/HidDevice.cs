@@ -144,13 +144,11 @@ namespace ScannerDemo
                         devInfoData);
                     IntPtr devInterfaceDetailPtr = Marshal.AllocHGlobal(size);
 
-                    // cbSize must be the fixed header size, not the allocated size. In a 32-bit
-                    // process, with Pack = 2, it comes to 6: 4 for cbSize plus 2 for the first
-                    // path character; a 64-bit process needs 8.
+                    // cbSize must be the fixed header size, not the allocated size.
                     NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA devInterfaceDetailData 
                         = new NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA
                         {
-                            cbSize = IntPtr.Size == 8 ? 8 : Marshal.SizeOf(typeof(NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA))
+                            cbSize = NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA_SIZE
                         };
                     Marshal.StructureToPtr(devInterfaceDetailData, devInterfaceDetailPtr, false);
 
@@ -250,7 +248,7 @@ namespace ScannerDemo
                     NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA devInterfaceDetailData
                         = new NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA()
                         {
-                            cbSize = IntPtr.Size == 8 ? 8 : Marshal.SizeOf(typeof(NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA))
+                            cbSize = NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA_SIZE
                         };
                     Marshal.StructureToPtr(devInterfaceDetailData, devInterfaceDetailPtr, false);
 

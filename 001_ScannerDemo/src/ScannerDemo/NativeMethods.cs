@@ -90,6 +90,12 @@ namespace ScannerDemo
             internal short devicePath;
         }
 
+        /// <summary>
+        /// The cbSize that SetupDiGetDeviceInterfaceDetail checks: 6 in a 32-bit process (Pack = 2
+        /// gives 4 for cbSize plus 2 for the first path character), 8 in a 64-bit one.
+        /// </summary>
+        internal static readonly int SP_DEVICE_INTERFACE_DETAIL_DATA_SIZE = IntPtr.Size == 8 ? 8 : Marshal.SizeOf(typeof(SP_DEVICE_INTERFACE_DETAIL_DATA));
+
         // Use a Win32 API function to return a handle or an INVALID_HANDLE_VALUE: 
         [DllImport("kernel32.dll", SetLastError = true)]
         internal static extern IntPtr CreateFile(

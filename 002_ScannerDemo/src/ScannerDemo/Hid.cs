@@ -137,8 +137,8 @@ namespace ScannerDemo
                     IntPtr detailDataBuffer = Marshal.AllocHGlobal(requiredLength);
                     NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA deviceDetail = new NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA();
                     // The cbSize written at the buffer start must be the native struct size, or
-                    // the second detail call is refused: 6 in a 32-bit process, 8 in a 64-bit one.
-                    deviceDetail.cbSize = IntPtr.Size == 8 ? 8 : Marshal.SizeOf(typeof(NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA));
+                    // the second detail call is refused.
+                    deviceDetail.cbSize = NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA_SIZE;
                     Marshal.StructureToPtr(deviceDetail, detailDataBuffer, false);
                     if (NativeMethods.SetupDiGetDeviceInterfaceDetail(deviceInfoList, ref deviceInterfaceData, detailDataBuffer, requiredLength, ref requiredLength, devinfo))
                     {
@@ -215,7 +215,7 @@ namespace ScannerDemo
                     NativeMethods.SetupDiGetDeviceInterfaceDetail(deviceInfoList, ref deviceInterfaceData, IntPtr.Zero, 0, ref requiredLength, devinfo);
                     IntPtr detailDataBuffer = Marshal.AllocHGlobal(requiredLength);
                     NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA deviceDetail = new NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA();
-                    deviceDetail.cbSize = IntPtr.Size == 8 ? 8 : Marshal.SizeOf(typeof(NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA));
+                    deviceDetail.cbSize = NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA_SIZE;
                     Marshal.StructureToPtr(deviceDetail, detailDataBuffer, false);
                     if (NativeMethods.SetupDiGetDeviceInterfaceDetail(deviceInfoList, ref deviceInterfaceData, detailDataBuffer, requiredLength, ref requiredLength, devinfo))
                     {
