@@ -281,28 +281,25 @@ namespace ScannerDemo
             if (!OpenDevice(scanner.DevicePath))
                 return false;
 
+            bool isSnRead;
             switch (scanner.Type)
             {
                 case Scanner.ScannerType.LanmefenUsbHidPos:
-                    if (!(scanner as ScannerLanmefen).TryReadScannerSnByPosHid())
-                    {
-                        deviceIoStream.Dispose();
-                        NativeMethods.CloseHandle(deviceHandle);
-                        deviceHandle = IntPtr.Zero;
-                        return false;
-                    }
+                    isSnRead = (scanner as ScannerLanmefen).TryReadScannerSnByPosHid();
                     break;
                 case Scanner.ScannerType.NUsbHidPos:
-                    if (!(scanner as ScannerN).TryReadScannerSnByPosHid())
-                    {
-                        deviceIoStream.Dispose();
-                        NativeMethods.CloseHandle(deviceHandle);
-                        deviceHandle = IntPtr.Zero;
-                        return false;
-                    }
+                    isSnRead = (scanner as ScannerN).TryReadScannerSnByPosHid();
                     break;
                 default:
                     return false;
+            }
+
+            if (!isSnRead)
+            {
+                deviceIoStream.Dispose();
+                NativeMethods.CloseHandle(deviceHandle);
+                deviceHandle = IntPtr.Zero;
+                return false;
             }
 
             // The reader thread starts only after the serial-number read succeeds, so a failed
